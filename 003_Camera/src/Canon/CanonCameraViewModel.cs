@@ -9,6 +9,8 @@ using System.Windows.Media.Imaging;
 using System.ComponentModel;
 using Common.Settings;
 using Common.Notifications;
+using System.IO;
+using System.Xml.Serialization;
 
 namespace Camera.Canon
 {
@@ -72,7 +74,7 @@ namespace Camera.Canon
                                     {
                                         View.ExitToolsMode();
                                         if ((bool)param == true)
-                                            View.StartTool(Common.Tools.Tools.LiveViewModeIndicator, Camera);
+                                            View.StartTool(Common.Tools.Tools.LiveViewTool, Camera);
                                     }
                                 }, param => _camera.IsConnected);
             
@@ -108,6 +110,10 @@ namespace Camera.Canon
                 p => { if (Object.Equals(p, true)) return IsLiveViewActive; else if (p == null) return false; else return true; }
                 );
 
+            PrepareShootingCommand = _camera.PrepareShootingCommand;
+            SavePresetCommand = new DelegateCommand(p => SavePreset((string)p), p => p is string);
+            LoadPresetCommand = new DelegateCommand(p => LoadPreset((string)p), p => p is string);
+
             // Set here rather than left at its default so the setter pushes the value to the
             // camera model as well.
             RotateImage180 = true;
@@ -131,7 +137,7 @@ namespace Camera.Canon
                                                              new Action(() =>
                                                              {
                                                                  View.ExitToolsMode();
-                                                                 View.StartTool(Common.Tools.Tools.CustomWB, this);
+                                                                 View.StartTool(Common.Tools.Tools.CustomWBTool, this);
                                                              }),
                                                              new object[] { });
                                                      }
@@ -166,7 +172,7 @@ namespace Camera.Canon
         private void StartCustomWB()
         {
             IsWBMode = true;
-            View.StartTool(Common.Tools.Tools.CustomWB, this);
+            View.StartTool(Common.Tools.Tools.CustomWBTool, this);
         }
         /// <summary>
         /// Ending custom white balance brings back the live view indicator only while live view is
@@ -179,7 +185,7 @@ namespace Camera.Canon
             {
                 View.ExitToolsMode();
                 if (this.IsLiveViewActive == true)
-                    View.StartTool(Common.Tools.Tools.LiveViewModeIndicator, this.Camera);
+                    View.StartTool(Common.Tools.Tools.LiveViewTool, this.Camera);
             }
         }
         public CameraProperties? FocusedItem
@@ -330,12 +336,57 @@ namespace Camera.Canon
             if (whiteBalance == "Custom")
                 if (_camera.WBCoefficients != null)
                     result.WBCoeffs = _camera.WBCoefficients;
-            if (whiteBalance == "ColorTemperature")
+            if (whiteBalance == "ColorTemp")
                 if (_camera.ColorTemperature.HasValue)
                     result.ColorTemperature = (uint)_camera.ColorTemperature;
             return result;
         }
         
+        private static readonly XmlSerializer PresetSerializer = new XmlSerializer(typeof(CameraPreset));
+
+        /// <summary>
+        /// Writes the camera's settings to a preset file; a failure becomes a notification.
+        /// </summary>
+        private void SavePreset(string filePath)
+        {
+            try
+            {
+                using (var stream = File.Create(filePath))
+                    PresetSerializer.Serialize(stream, GetPreset());
+            }
+            catch (Exception e)
+            {
+                LastNotification = Notification.CreateNotification("Preset", e.Message, NotificationSeverity.Error);
+            }
+        }
+
+        /// <summary>
+        /// Sets on the camera what a preset file holds. The mode is the camera's own and is not
+        /// set; a setting the file leaves unset stays as it is.
+        /// </summary>
+        private void LoadPreset(string filePath)
+        {
+            CameraPreset preset;
+            try
+            {
+                using (var stream = File.OpenRead(filePath))
+                    preset = (CameraPreset)PresetSerializer.Deserialize(stream);
+            }
+            catch (Exception e)
+            {
+                LastNotification = Notification.CreateNotification("Preset", e.Message, NotificationSeverity.Error);
+                return;
+            }
+            Func<uint?, CameraProperty?> setting = v => v.HasValue ? new CameraProperty(v.Value, null) : (CameraProperty?)null;
+            Camera.ImageQuality = setting(preset.ImageQuality);
+            Camera.Exposure = setting(preset.Exposure);
+            Camera.Aperture = setting(preset.Aperture);
+            Camera.ISOSpeed = setting(preset.ISOSpeed);
+            Camera.WhiteBalance = setting(preset.WhiteBalance);
+            Camera.WBCoefficients = preset.WBCoeffs;
+            Camera.ColorTemperature = preset.ColorTemperature;
+        }
+
         [Import("NotificationsViewModel", typeof(NotificationsViewModel))]
         public NotificationsViewModel NotificationsViewModel
         {

@@ -451,7 +451,7 @@ namespace Camera.Canon
 
         public void Autofocus(Point p)
         {
-            if (LiveViewZoom == LiveViewZoom.Normal && !MoveLiveViewZoomRectToPoint(p))
+            if (LiveViewZoom == LiveViewZoom.Fit && !MoveLiveViewZoomRectToPoint(p))
                 return;
             if (!CanonCameraHelper.SetPropertyValue(Camera, EDSDK.PropID_Evf_AFMode, (uint)Enumerations.Evf_AFMode.FaceTracing))
                 return;
@@ -477,7 +477,7 @@ namespace Camera.Canon
 
             // In Normal zoom the point is relative to the whole sensor coordinate system. When
             // zoomed it is relative to the zoom window and offset by its top-left.
-            if (LiveViewZoom == LiveViewZoom.Normal)
+            if (LiveViewZoom == LiveViewZoom.Fit)
             {
                 point.x = (int)(in_WBPoint.X * _liveViewVirtualSize.Value.Width);
                 point.y = (int)(in_WBPoint.Y * _liveViewVirtualSize.Value.Height);

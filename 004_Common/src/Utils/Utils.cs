@@ -39,9 +39,7 @@ namespace Common.Utils
         /// <returns>The cursor, or null</returns>
         public static Cursor CreateCursorFromResource(string assembly, string resourcePath)
         {
-            // The assembly name is followed by a space before ";component". A caller's assembly
-            // name must work with the URI exactly as it is built here.
-            StreamResourceInfo info = Application.GetResourceStream(new Uri("pack://application:,,,/" + assembly + " ;component/" + resourcePath));
+            StreamResourceInfo info = Application.GetResourceStream(new Uri("pack://application:,,,/" + assembly + ";component/" + resourcePath));
 
             // Application.GetResourceStream returns null when no resource matches, so the caller
             // gets null rather than an exception.

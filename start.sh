@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds IxdeTix with the simulated device beside it and runs it under Mono until Enter is pressed.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build 002_IxdeTix/IxdeTix.csproj -c Release -nologo >&2
+exec mono 002_IxdeTix/bin/Release/net48/IxdeTix.exe
