@@ -120,6 +120,7 @@ namespace Camera.Canon
             {
                 _focusSteps = new List<DriveLensDistance>();
                 _isRecordingFocusSteps = true;
+                MFImagesCount = 1;
             }), p => IsConnected);
             SetFinalFocusPointCommand = new DelegateCommand(p => Enqueue(() =>
             {
@@ -352,7 +353,7 @@ namespace Camera.Canon
             if (propertyId == EDSDK.PropID_Evf_Zoom && known)
             {
                 _liveViewCamera.LiveViewZoom = value == EDSDK.EvfZoom_x10 ? LiveViewZoom.Zoom10x
-                    : value == EDSDK.EvfZoom_x5 ? LiveViewZoom.Zoom5x : LiveViewZoom.Fit;
+                    : value == EDSDK.EvfZoom_x5 || value == EDSDK.EvfZoom_Full ? LiveViewZoom.Zoom5x : LiveViewZoom.Fit;
                 RaisePropertyChangedTS("LiveViewZoom");
             }
             if (propertyId == EDSDK.PropID_BatteryLevel)
