@@ -475,7 +475,7 @@ namespace Camera.Canon
                 in_WBPoint.X = 1 - in_WBPoint.X;
             }
 
-            // In Normal zoom the point is relative to the whole sensor coordinate system. When
+            // At Fit zoom the point is relative to the whole sensor coordinate system. When
             // zoomed it is relative to the zoom window and offset by its top-left.
             if (LiveViewZoom == LiveViewZoom.Fit)
             {
