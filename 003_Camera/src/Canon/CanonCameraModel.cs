@@ -395,34 +395,39 @@ namespace Camera.Canon
                 Enqueue(() => WriteProperty(propertyId, value.Value));
         }
 
+        private void SetSetting(uint propertyId, CameraProperty? value)
+        {
+            SetSetting(propertyId, value.HasValue ? value.Value.Value : (uint?)null);
+        }
+
         public CameraProperty? Exposure
         {
             get { return GetSetting(EDSDK.PropID_Tv); }
-            set { SetSetting(EDSDK.PropID_Tv, value.HasValue ? value.Value.Value : (uint?)null); }
+            set { SetSetting(EDSDK.PropID_Tv, value); }
         }
 
         public CameraProperty? Aperture
         {
             get { return GetSetting(EDSDK.PropID_Av); }
-            set { SetSetting(EDSDK.PropID_Av, value.HasValue ? value.Value.Value : (uint?)null); }
+            set { SetSetting(EDSDK.PropID_Av, value); }
         }
 
         public CameraProperty? WhiteBalance
         {
             get { return GetSetting(EDSDK.PropID_WhiteBalance); }
-            set { SetSetting(EDSDK.PropID_WhiteBalance, value.HasValue ? value.Value.Value : (uint?)null); }
+            set { SetSetting(EDSDK.PropID_WhiteBalance, value); }
         }
 
         public CameraProperty? ISOSpeed
         {
             get { return GetSetting(EDSDK.PropID_ISOSpeed); }
-            set { SetSetting(EDSDK.PropID_ISOSpeed, value.HasValue ? value.Value.Value : (uint?)null); }
+            set { SetSetting(EDSDK.PropID_ISOSpeed, value); }
         }
 
         public CameraProperty? ImageQuality
         {
             get { return GetSetting(EDSDK.PropID_ImageQuality); }
-            set { SetSetting(EDSDK.PropID_ImageQuality, value.HasValue ? value.Value.Value : (uint?)null); }
+            set { SetSetting(EDSDK.PropID_ImageQuality, value); }
         }
 
         public CameraProperty? Mode
