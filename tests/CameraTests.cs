@@ -21,6 +21,7 @@ namespace Tests
 
         public CameraTests()
         {
+            EDSDK.EdsInitializeSDK();
             EDSDK.SimulatedCameraConnected = false;
             EDSDK.SimulatedCameraConnected = true;
             _initializer = new CameraInitializer

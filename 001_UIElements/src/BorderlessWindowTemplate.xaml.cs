@@ -58,7 +58,7 @@ namespace UIElements
                 return;
             }
             GetWindow(sender);
-            if (Window.WindowState == WindowState.Maximized) return;
+            if (Window.WindowState != WindowState.Maximized) return;
             if (e.MiddleButton == MouseButtonState.Pressed) return;
             if (e.RightButton == MouseButtonState.Pressed) return;
             if (e.LeftButton != MouseButtonState.Pressed) return;

@@ -103,6 +103,8 @@ namespace Camera.Canon
             {
                 if (!_liveViewCamera.LiveView((bool)p))
                     RaiseError((bool)p ? "Can't start live view" : "Can't stop live view");
+                if (!(bool)p)
+                    IsShootingReady = false;
             }), p => IsConnected && p is bool);
             LiveViewZoomCommand = new DelegateCommand(p => Enqueue(() => SetLiveViewZoom((LiveViewZoom)p)), p => IsConnected && p is LiveViewZoom);
             LiveViewAutofocusCommand = new DelegateCommand(p => Enqueue(() => _liveViewCamera.Autofocus((Point)p)), p => IsConnected && p is Point);
@@ -161,6 +163,8 @@ namespace Camera.Canon
 
         private void Run()
         {
+            if (EDSDK.EdsInitializeSDK() != EDSDK.EDS_ERR_OK)
+                RaiseError("Can't initialise the camera SDK");
             while (true)
             {
                 if (!IsConnected && !Connect())
@@ -205,7 +209,8 @@ namespace Camera.Canon
             _liveViewCamera.Is750 = _cameraModel != null && _cameraModel.Contains("750D");
 
             IsConnected = true;
-            foreach (var name in new[] { "CameraModel", "CameraID", "CameraLensModel", "WBCoefficients", "IsLiveViewEnabled" })
+            foreach (var name in new[] { "CameraModel", "CameraID", "CameraLensModel", "WBCoefficients", "IsLiveViewEnabled",
+                "Exposure", "Aperture", "ISOSpeed", "WhiteBalance", "ImageQuality", "Mode", "ColorTemperature", "DoFPreview" })
                 RaisePropertyChangedTS(name);
             return true;
         }
@@ -236,6 +241,8 @@ namespace Camera.Canon
 
         private uint HandlePropertyEvent(uint inEvent, uint inPropertyID, uint inParam, IntPtr inContext)
         {
+            if (inEvent == EDSDK.PropertyEvent_PropertyDescChanged && _valueLists.ContainsKey(inPropertyID))
+                ReadValueList(inPropertyID);
             if (inEvent != EDSDK.PropertyEvent_PropertyChanged)
                 return EDSDK.EDS_ERR_OK;
             if (inPropertyID == EDSDK.PropID_WBCoeffs)
@@ -245,22 +252,10 @@ namespace Camera.Canon
                 return EDSDK.EDS_ERR_OK;
             }
 
-            uint? oldAperture = Value(EDSDK.PropID_Av);
             ReadProperty(inPropertyID);
             var name = _converter.GetPropertyString(inPropertyID);
             if (name != null)
                 RaisePropertyChangedTS(name);
-
-            // With Tv linked to Av, each aperture step is met by the opposite exposure step.
-            uint? newAperture = Value(EDSDK.PropID_Av);
-            uint? exposure = Value(EDSDK.PropID_Tv);
-            if (inPropertyID == EDSDK.PropID_Av && LinkTvWithAv && oldAperture.HasValue && newAperture.HasValue && exposure.HasValue && oldAperture != newAperture)
-            {
-                long target = (long)exposure.Value - ((long)newAperture.Value - oldAperture.Value);
-                var allowed = _valueLists[EDSDK.PropID_Tv].Select(p => p.Value).ToList();
-                if (allowed.Count > 0)
-                    WriteProperty(EDSDK.PropID_Tv, allowed.OrderBy(v => Math.Abs(v - target)).First());
-            }
             return EDSDK.EDS_ERR_OK;
         }
 
@@ -379,10 +374,12 @@ namespace Camera.Canon
             return new CameraProperty(value.Value, _converter.GetStringValue(propertyId, value.Value));
         }
 
-        private void WriteProperty(uint propertyId, uint value)
+        private bool WriteProperty(uint propertyId, uint value)
         {
-            if (!CanonCameraHelper.SetPropertyValue(_cameraRef.Ref, propertyId, value))
-                RaiseError("Can't set " + (_converter.GetPropertyString(propertyId) ?? propertyId.ToString("X")) + " to " + _converter.GetStringValue(propertyId, value));
+            if (CanonCameraHelper.SetPropertyValue(_cameraRef.Ref, propertyId, value))
+                return true;
+            RaiseError("Can't set " + (_converter.GetPropertyString(propertyId) ?? propertyId.ToString("X")) + " to " + _converter.GetStringValue(propertyId, value));
+            return false;
         }
 
         /// <summary>
@@ -406,10 +403,28 @@ namespace Camera.Canon
             set { SetSetting(EDSDK.PropID_Tv, value); }
         }
 
+        /// <summary>
+        /// With Tv linked to Av, each aperture step set here is met by the opposite exposure step.
+        /// </summary>
         public CameraProperty? Aperture
         {
             get { return GetSetting(EDSDK.PropID_Av); }
-            set { SetSetting(EDSDK.PropID_Av, value); }
+            set
+            {
+                if (!value.HasValue)
+                    return;
+                uint newAperture = value.Value.Value;
+                Enqueue(() =>
+                {
+                    uint? oldAperture = Value(EDSDK.PropID_Av), exposure = Value(EDSDK.PropID_Tv);
+                    if (!WriteProperty(EDSDK.PropID_Av, newAperture) || !LinkTvWithAv || !oldAperture.HasValue || !exposure.HasValue || oldAperture == newAperture)
+                        return;
+                    long target = (long)exposure.Value - ((long)newAperture - oldAperture.Value);
+                    var allowed = _valueLists[EDSDK.PropID_Tv].Select(p => p.Value).ToList();
+                    if (allowed.Count > 0)
+                        WriteProperty(EDSDK.PropID_Tv, allowed.OrderBy(v => Math.Abs(v - target)).First());
+                });
+            }
         }
 
         public CameraProperty? WhiteBalance
@@ -500,6 +515,13 @@ namespace Camera.Canon
                 {
                     _isConnected = value;
                     RaisePropertyChangedTS("IsConnected");
+                    // Every command can run only while connected, so each is re-queried.
+                    Post(() =>
+                    {
+                        foreach (var command in new[] { DriveLensCommand, MakeShotCommand, MakePreviewShotCommand, PrepareShootingCommand, LiveViewZoomCommand,
+                            LiveViewAutofocusCommand, WaitForExposureChangedCommand, LiveViewCommand, SetCustomWBCommand, SetStartFocusPointCommand, SetFinalFocusPointCommand })
+                            ((DelegateCommand)command).RaiseCanExecuteChanged();
+                    });
                 }
             }
         }
@@ -519,13 +541,13 @@ namespace Camera.Canon
         public Int32Rect CropRect
         {
             get { return _liveViewCamera.CropRect; }
-            set { _liveViewCamera.CropRect = value; }
+            set { _liveViewCamera.CropRect = value; IsShootingReady = false; }
         }
 
         public Int32Rect RightCropRect
         {
             get { return _liveViewCamera.RightCropRect; }
-            set { _liveViewCamera.RightCropRect = value; }
+            set { _liveViewCamera.RightCropRect = value; IsShootingReady = false; }
         }
 
         private void SetLiveViewZoom(LiveViewZoom zoom)
@@ -537,6 +559,7 @@ namespace Camera.Canon
                 return;
             }
             _liveViewCamera.LiveViewZoom = zoom;
+            IsShootingReady = false;
             RaisePropertyChangedTS("LiveViewZoom");
         }
         #endregion
@@ -610,6 +633,10 @@ namespace Camera.Canon
                 if (!TakeOnePicture())
                     return;
             }
+            // Back to the final focus point, so the next shot takes the same series.
+            for (int i = 0; i < MFImagesCount - 1; i++)
+                if (!DriveLens(_focusSteps[i], false))
+                    return;
         }
 
         private bool WaitForLiveViewFrame()

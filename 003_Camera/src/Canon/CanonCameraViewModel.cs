@@ -379,8 +379,10 @@ namespace Camera.Canon
             }
             Func<uint?, CameraProperty?> setting = v => v.HasValue ? new CameraProperty(v.Value, null) : (CameraProperty?)null;
             Camera.ImageQuality = setting(preset.ImageQuality);
-            Camera.Exposure = setting(preset.Exposure);
+            // The aperture goes first: with Tv linked to Av it moves the exposure, which the
+            // preset's own exposure then replaces.
             Camera.Aperture = setting(preset.Aperture);
+            Camera.Exposure = setting(preset.Exposure);
             Camera.ISOSpeed = setting(preset.ISOSpeed);
             Camera.WhiteBalance = setting(preset.WhiteBalance);
             Camera.WBCoefficients = preset.WBCoeffs;

@@ -118,9 +118,9 @@ namespace Common.Presets
                 return;
             var extensions = "*.*";
             if (PossibleExtensions != null)
-                extensions = string.Join(";", PossibleExtensions);
-            // PossibleExtensions entries are joined with ";" into one filter pattern, with "*.*"
-            // when none are set.
+                extensions = string.Join(";*", PossibleExtensions);
+            // PossibleExtensions entries are joined with ";*" into one filter pattern, so the
+            // dialog's "*" prefix reaches each of them; "*.*" when none are set.
             FileDialogResult result = FileDialogService.ShowOpenFileDialog(new FileType(FileDescription, extensions));
 
             if (result == null || !result.IsValid || result.FileName == null)
