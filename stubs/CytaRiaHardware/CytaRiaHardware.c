@@ -30,6 +30,18 @@ static bool valid_directions(const int *directions, const double *values, int co
     return true;
 }
 
+/* Stores each value under its direction in table, or nothing when a direction is refused. */
+static bool store_values(double *table, const int *directions, const double *values, int count)
+{
+    pthread_mutex_lock(&lock);
+    bool ok = valid_directions(directions, values, count);
+    if (ok)
+        for (int i = 0; i < count; i++)
+            table[directions[i]] = values[i];
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
 static void report_moves_finished(const int *directions, int count)
 {
     pthread_mutex_lock(&lock);
@@ -74,12 +86,7 @@ bool InitMotors(void)
 /* bWait arrives as a four-byte int: the import gives it no one-byte marshalling. */
 bool SetPosition(const int *directions, const double *values, int count, int wait)
 {
-    pthread_mutex_lock(&lock);
-    bool ok = valid_directions(directions, values, count);
-    if (ok)
-        for (int i = 0; i < count; i++)
-            positions[directions[i]] = values[i];
-    pthread_mutex_unlock(&lock);
+    bool ok = store_values(positions, directions, values, count);
     if (!ok || count == 0)
         return ok;
 
@@ -104,13 +111,7 @@ bool SetPosition(const int *directions, const double *values, int count, int wai
 
 bool SetSpeed(const int *directions, const double *values, int count)
 {
-    pthread_mutex_lock(&lock);
-    bool ok = valid_directions(directions, values, count);
-    if (ok)
-        for (int i = 0; i < count; i++)
-            speeds[directions[i]] = values[i];
-    pthread_mutex_unlock(&lock);
-    return ok;
+    return store_values(speeds, directions, values, count);
 }
 
 unsigned int GetSystemType(void)
