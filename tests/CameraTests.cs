@@ -151,6 +151,18 @@ namespace Tests
         }
 
         [Fact]
+        public void StereoCropOnThe750LayoutAddsATileWhenTheRightCropOverrunsItsTiles()
+        {
+            _liveView.Is750 = true;
+            _liveView.CropRect = new Int32Rect(0, 0, 100, 100);
+            _liveView.RightCropRect = new Int32Rect(70, 0, 1140, 100);
+            var mosaic = Shoot();
+
+            Assert.Equal(Tuple.Create(3, 2), mosaic.Started);
+            Assert.Equal(new[] { new Point(0, 0), new Point(0, 0), new Point(1140, 0) }, mosaic.Parts);
+        }
+
+        [Fact]
         public void ZoomWindowMovesToAnEvenPointAndStaysInsideTheSensor()
         {
             Assert.False(_liveView.MoveLiveViewZoomRectToPoint(new Point(0.5, 0.5)));

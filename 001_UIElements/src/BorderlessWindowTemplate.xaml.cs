@@ -65,9 +65,10 @@ namespace UIElements
             if (!Header.IsMouseOver) return;
 
             // Restores the window centred horizontally under the cursor and clamped to the virtual
-            // screen. For example, with the cursor at 1800, a width of 800 and a screen width of
-            // 1920, left is 1400, which would overrun, so it becomes 1120.
-            var mouseX = Window.PointToScreen(Mouse.GetPosition(Window)).X;
+            // screen, all in device-independent units. For example, with the cursor at 1800, a
+            // width of 800 and a screen width of 1920, left is 1400, which would overrun, so it
+            // becomes 1120.
+            var mouseX = PresentationSource.FromVisual(Window).CompositionTarget.TransformFromDevice.Transform(Window.PointToScreen(Mouse.GetPosition(Window))).X;
             var width = Window.RestoreBounds.Width;
             var left = mouseX - width / 2;
             if (left < 0) left = 0;

@@ -368,8 +368,25 @@ namespace NativeInterop
             return false;
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        [DllImport("kernel32.dll")]
+        private static extern unsafe int FreeLibrary(HINSTANCE__* hLibModule);
+
+        /// <summary>
+        /// Releases the native exporter first, then unloads the module that holds its code.
+        /// </summary>
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
+            if (disposing && m_pExporter != null)
+            {
+                m_pExporter.Dispose();
+                m_pExporter = null;
+            }
+            if (m_hMovieExporterDll != null)
+            {
+                FreeLibrary(m_hMovieExporterDll);
+                m_hMovieExporterDll = null;
+            }
+            m_bIsInitialized = false;
         }
 
         public void Dispose()

@@ -609,7 +609,8 @@ namespace UIElements.Controls
                 scrollViewer.ReleaseMouseCapture();
             }
 
-            if (e.ChangedButton == MouseButton.Middle)
+            // A pan also ends when Space was let go before the button.
+            if (e.ChangedButton == MouseButton.Middle || (lastDragPoint.HasValue && !Keyboard.IsKeyDown(Key.Space)))
             {
                 scrollViewer.Cursor = Cursors.Arrow;
                 scrollViewer.ReleaseMouseCapture();

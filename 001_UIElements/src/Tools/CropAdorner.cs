@@ -75,12 +75,12 @@ namespace UIElements.Tools
         public double zoom { get; set; }
 
         /// <summary>
-        /// Takes the new zoom only while the current zoom is not within 1E-5 of zero; otherwise
-        /// nothing changes and false is returned. The zoom is a divisor throughout this class.
+        /// Takes the new zoom only when it is not within 1E-5 of zero; otherwise nothing changes
+        /// and false is returned. The zoom is a divisor throughout this class.
         /// </summary>
         public bool SetZoomLevel(double in_dZoom)
         {
-            if (Math.Abs(zoom) > 1E-5)
+            if (Math.Abs(in_dZoom) > 1E-5)
             {
                 zoom = in_dZoom;
                 _gridDrawer.Zoom = zoom;
@@ -603,6 +603,8 @@ new MouseEventHandler(this.AdornerMouseMove);
             startDrag = e.GetPosition(this);
 
             _currentCropRect = MONO_RECT;
+            // A click without a move puts back the current rectangle.
+            rectPossibleCrop = _cropRectangles[MONO_RECT];
             startDrag.X /= zoom;
             startDrag.Y /= zoom;
 
@@ -636,7 +638,8 @@ new MouseEventHandler(this.AdornerMouseMove);
             {
                 this.ReleaseMouseCapture();
 
-                // rectPossibleCrop holds the rectangle from the last UpdateDrawingRect call.
+                // rectPossibleCrop holds the rectangle from the last UpdateDrawingRect call, or
+                // the current one when the mouse did not move.
                 _cropRectangles[MONO_RECT] = rectPossibleCrop;
 
                 this.StartCropEdit();
@@ -731,8 +734,8 @@ new MouseEventHandler(this.AdornerMouseMove);
             if ((Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt)
             {
                 Point center = new Point(
-                    (GridDrawer.CenterOffset.X * _cropViewModel.FullResolution.Width) + AdornedElement.DesiredSize.Width / zoom / 2,
-                    (GridDrawer.CenterOffset.Y * _cropViewModel.FullResolution.Height) + AdornedElement.DesiredSize.Height / zoom / 2);
+                    (_cropViewModel == null ? 0 : GridDrawer.CenterOffset.X * _cropViewModel.FullResolution.Width) + AdornedElement.DesiredSize.Width / zoom / 2,
+                    (_cropViewModel == null ? 0 : GridDrawer.CenterOffset.Y * _cropViewModel.FullResolution.Height) + AdornedElement.DesiredSize.Height / zoom / 2);
                 double w = Math.Abs(center.X - currentPoint.X);
                 double h = Math.Abs(center.Y - currentPoint.Y);
 
@@ -989,7 +992,7 @@ new MouseEventHandler(this.AdornerMouseMove);
                 drawingContext,
                 renderSizeWidth,
                 renderSizeHeight,
-                new System.Windows.Point(GridDrawer.CenterOffset.X * _cropViewModel.FullResolution.Width * zoom, GridDrawer.CenterOffset.Y * _cropViewModel.FullResolution.Height * zoom));
+                _cropViewModel == null ? new System.Windows.Point() : new System.Windows.Point(GridDrawer.CenterOffset.X * _cropViewModel.FullResolution.Width * zoom, GridDrawer.CenterOffset.Y * _cropViewModel.FullResolution.Height * zoom));
 
             // A Transparent fill, unlike no brush, makes the whole adorner hit-testable, so a
             // mouse-down anywhere over the image starts a rectangle.

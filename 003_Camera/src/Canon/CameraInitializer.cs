@@ -106,11 +106,16 @@ namespace Camera.Canon
 	        if(EDSDK.EdsSetPropertyData(cameraRef.Ref, CANON_ADVANCED_MODE_PROPERTY, CANON_ADVANCED_MODE_PARAMETER, Marshal.SizeOf(typeof(uint)), value) != EDSDK.EDS_ERR_OK)
 	        {
                 Trace.TraceError("Can't start canon magic");
+                EDSDK.EdsCloseSession(cameraRef.Ref);
                 return false;
 	        }
 
             // Saving to the host is requested only after the mode switch above has succeeded.
-            if (!SetSaveDevice(cameraRef)) return false;
+            if (!SetSaveDevice(cameraRef))
+            {
+                EDSDK.EdsCloseSession(cameraRef.Ref);
+                return false;
+            }
             return true;
         }
 

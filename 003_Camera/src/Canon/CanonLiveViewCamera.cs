@@ -972,10 +972,10 @@ namespace Camera.Canon
                 int maxWidth = Math.Abs(size.Width - 1) < 1 ? 1200 : ((int)size.Width) * 1140;
                 int maxHeight = Math.Abs(size.Height - 1) < 1 ? 800 : ((int)size.Height) * 756;
 
-                if (maxWidth - d1 < CropRect.Width)
+                if (maxWidth - d1 < rect.Width)
                     size.Width += 1;
 
-                if (maxHeight - d2 < CropRect.Height)
+                if (maxHeight - d2 < rect.Height)
                     size.Height += 1;
             }
 

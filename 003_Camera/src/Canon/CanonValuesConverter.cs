@@ -387,9 +387,9 @@ namespace Camera.Canon
             type[1] = (val[0] >> 4);;
             comp[1] = ((val[0] << 4) & 0xFF) >> 4;
             string result = "";
-            // The second image, from the low bytes, is written first, and "+" follows the first
-            // image, so the string always ends with "+".
-            for (int i = 1; i >= 0; i--)
+            // The first image, from the high bytes, is written first, and "+" separates it from
+            // the second.
+            for (int i = 0; i <= 1; i++)
             {
                 switch (size[i])
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 
@@ -12,8 +13,7 @@ namespace Common.Composition
         private static CompositionContainer _container;
 
         /// <summary>
-        /// Builds one catalog from the assemblies that contain the given types. Two types from the
-        /// same assembly add it twice, which duplicates its exports.
+        /// Builds one catalog from the assemblies that contain the given types, each assembly once.
         /// </summary>
         public SimpleViewModelLocator(Type[] assembliesArray)
         {
@@ -21,9 +21,9 @@ namespace Common.Composition
             AggregateCatalog aggregateCatalog = new AggregateCatalog();
             if (assembliesArray.Length > 0)
             {
-               foreach (var type in assembliesArray)
+               foreach (var assembly in assembliesArray.Select(type => type.Assembly).Distinct())
                 {
-                   aggregateCatalog.Catalogs.Add(new AssemblyCatalog(type.Assembly));
+                   aggregateCatalog.Catalogs.Add(new AssemblyCatalog(assembly));
                 }
             }
             _container = new CompositionContainer(new DRPartCatalog(aggregateCatalog, isDesignMode));

@@ -65,11 +65,14 @@ namespace Common.Notifications
             if (notification == null)
                 return;
 
-            if (_notifications.Contains(notification))
-                _notifications.Remove(notification);
+            // A buffered item is only dropped from the buffer. Removing a shown item promotes the
+            // oldest buffered one.
+            if (!_notifications.Remove(notification))
+            {
+                buffer.Remove(notification);
+                return;
+            }
 
-            // Each removal promotes the oldest buffered item. This also happens when the removed
-            // item was not displayed, which can push the visible count above the cap.
             if (buffer.Count > 0)
             {
                 _notifications.Add(buffer[0]);

@@ -37,10 +37,10 @@ namespace Common.Presets
         /// </summary>
         public string NoItemString { get { return _noItemString; } set { _noItemString = value; if (_presetsCollection.Count > 0) _presetsCollection[0].Name = value; } }
         /// <summary>
-        /// Targets the fixed "add" entry by position. Both the index and GetInsertIndex depend on
-        /// the list layout set up in the constructor.
+        /// Targets the fixed "add" entry, which stays last: presets and menu items are inserted
+        /// before it.
         /// </summary>
-        public string AddItemString { get { return _addItemString; } set { _addItemString = value; if (_presetsCollection.Count > 1) _presetsCollection[_presetsCollection.Count - _presetsCollection.Select((IPreset p) => !p.IsEditable).Count() + 1].Name = value; } }
+        public string AddItemString { get { return _addItemString; } set { _addItemString = value; if (_presetsCollection.Count > 1) _presetsCollection[_presetsCollection.Count - 1].Name = value; } }
 
         public bool IsWaitingForPresetName { get { return _isWaitingForPresetName; } set { if (_isWaitingForPresetName != value) { _isWaitingForPresetName = value; RaisePropertyChanged("IsWaitingForPresetName"); } } }
 
@@ -163,14 +163,14 @@ namespace Common.Presets
                 return;
             try
             {
+                // The file goes first, so a file that cannot be deleted keeps its entry.
+                if (preset.FilePath != null)
+                    File.Delete(preset.FilePath);
                 // With three entries, the one being deleted is the only user preset, so the
                 // selection is moved to the "none" item first.
                 if (this.Presets.CurrentItem == preset || _presetsCollection.Count == 3)
                     this.Presets.MoveCurrentToFirst();
                 _presetsCollection.Remove(preset);
-                // Any failure is swallowed, so the entry can be removed from the list while the
-                // file remains on disk.
-                File.Delete(preset.FilePath);
             }
             catch (System.Exception)
             {
@@ -185,12 +185,11 @@ namespace Common.Presets
 
         #endregion
         /// <summary>
-        /// Select maps every item to a bool without filtering, so Count equals the full list
-        /// length, and the result is always 1 whatever the list holds.
+        /// The place after the last user preset: one past the number of editable entries.
         /// </summary>
         private int GetInsertIndex() 
         {
-            return _presetsCollection.Count - _presetsCollection.Select((IPreset p) => !p.IsEditable).Count() + 1; 
+            return _presetsCollection.Count - _presetsCollection.Where((IPreset p) => !p.IsEditable).Count() + 1; 
         }
         private void AddPreset(object name)
         {
@@ -242,8 +241,6 @@ namespace Common.Presets
             foreach (var file in files)
                 try
                 {
-                    // Because the insert index is always 1, each file goes to the front, and files
-                    // end up listed in reverse enumeration order.
                     _presetsCollection.Insert(GetInsertIndex(), new SimplePreset()
                         {
                             Name = Path.GetFileNameWithoutExtension(file.Name), IsEditable = true, FilePath = file.FullName
@@ -265,8 +262,7 @@ namespace Common.Presets
 
         public SimplePreset()
         {
-            // new Guid() is Guid.Empty, so every preset gets the same all-zero ID.
-            ID = new System.Guid();
+            ID = System.Guid.NewGuid();
             IsVisibleOnDropDown = true;
         }
     }

@@ -45,7 +45,8 @@ namespace Common.Utils
             // gets null rather than an exception.
             if (info == null)
                 return null;
-            return new Cursor(info.Stream);
+            using (info.Stream)
+                return new Cursor(info.Stream);
         }
 
         /// <summary>
