@@ -16,12 +16,12 @@ namespace msclr.interop
         /// </summary>
         private unsafe void ReleasePointer()
         {
-            global::Module1.abc((void*)_ptr);
+            global::Module1.delete_array(_ptr);
         }
 
         private unsafe void FinalizePointer()
         {
-            global::Module1.abc((void*)_ptr);
+            global::Module1.delete_array(_ptr);
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace msclr.interop
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing) {
-                global::Module1.abc((void*)_ptr);
+                global::Module1.delete_array(_ptr);
             } else {
                 FinalizePointer();
             }
@@ -63,9 +63,8 @@ namespace msclr.interop
         {
             // Allocates a null-terminated UTF-16 copy on the unmanaged heap, and the caller gets a
             // raw pointer into it. That pointer stays valid only until this holder frees _ip.
-            System.IntPtr ptr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(_from_object);
-            _ip = ptr;
-            *_to_object = (char*)((void*)_ip);
+            _ip = Marshal.StringToHGlobalUni(_from_object);
+            *_to_object = (char*)_ip;
         }
 
         private void ReleaseHandle()
@@ -461,7 +460,7 @@ namespace std
             *(short*)target = 0;
             // Copies from position 0 with a count of uint.MaxValue, which means the whole of
             // _Right, however long it is.
-            global::Module1.wv(target, _Right, 0u, uint.MaxValue);
+            global::Module1.assign(target, _Right, 0u, uint.MaxValue);
         }
 
         public static unsafe void Release(std.WideString* target)
@@ -559,7 +558,7 @@ namespace std
     }
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     using System;
     using System.Collections;
@@ -647,7 +646,7 @@ namespace b
     }
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     using std;
     using System;
@@ -671,7 +670,7 @@ namespace b
 
 namespace msclr.interop
 {
-    using b;
+    using CrtImplementationDetails;
     using std;
     using System.Collections.Generic;
     using System.Runtime.CompilerServices;
@@ -693,7 +692,7 @@ namespace msclr.interop
 
 namespace msclr.interop
 {
-    using b;
+    using CrtImplementationDetails;
     using NativeInterop;
     using std;
     using System;

@@ -3,15 +3,15 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// The C++ runtime calls of the interop layer: release of a native buffer, wide-string assign and
-/// operator delete.
+/// The C++ runtime calls of the interop layer: operator delete[], wide-string assign and operator
+/// delete.
 /// </summary>
 internal static unsafe class Module1
 {
     /// <summary>
-    /// Releases a native buffer; a null pointer is ignored.
+    /// operator delete[]: releases a native buffer; a null pointer is ignored.
     /// </summary>
-    internal static void abc(void* buffer)
+    internal static void delete_array(void* buffer)
     {
         if (buffer != null)
             Marshal.FreeHGlobal((IntPtr)buffer);
@@ -28,7 +28,7 @@ internal static unsafe class Module1
     /// count runs past its end). Up to 7 characters stay inline; more go to a heap buffer whose
     /// capacity is the length.
     /// </summary>
-    internal static std.WideString* wv(std.WideString* target, std.WideString* source, uint position, uint count)
+    internal static std.WideString* assign(std.WideString* target, std.WideString* source, uint position, uint count)
     {
         uint length = *(uint*)((byte*)source + 16);
         if (position > length)
