@@ -18,9 +18,9 @@ namespace Camera.Canon
         public EDSDK.EdsObjectEventHandler ObjectEventHandler { get; set; }
 
         public EDSDK.EdsPropertyEventHandler PropertyEventHandler { get; set; }
-        private const uint CANON_ADVANCED_MODE_PROPERTY = unchecked((uint)(0x01000000));
-        private const int CANON_ADVANCED_MODE_PARAMETER = unchecked((int)(0x000022E1));
-        private const uint CANON_ADVANCED_MODE_VALUE = unchecked((uint)(0x00000c53));
+        private const uint CANON_ADVANCED_MODE_PROPERTY = 0x01000000;
+        private const int CANON_ADVANCED_MODE_PARAMETER = 0x000022E1;
+        private const uint CANON_ADVANCED_MODE_VALUE = 0x00000c53;
 
         private bool GetCameraPtr(out IntPtr cameraPtr)
         {
@@ -101,9 +101,7 @@ namespace Camera.Canon
             }
 	        // Properties can only be written once the session is open, so this step must follow
 	        // EdsOpenSession.
-	        uint value = CANON_ADVANCED_MODE_VALUE;
-
-	        if(EDSDK.EdsSetPropertyData(cameraRef.Ref, CANON_ADVANCED_MODE_PROPERTY, CANON_ADVANCED_MODE_PARAMETER, Marshal.SizeOf(typeof(uint)), value) != EDSDK.EDS_ERR_OK)
+	        if(EDSDK.EdsSetPropertyData(cameraRef.Ref, CANON_ADVANCED_MODE_PROPERTY, CANON_ADVANCED_MODE_PARAMETER, Marshal.SizeOf(typeof(uint)), CANON_ADVANCED_MODE_VALUE) != EDSDK.EDS_ERR_OK)
 	        {
                 Trace.TraceError("Can't start canon magic");
                 EDSDK.EdsCloseSession(cameraRef.Ref);

@@ -67,7 +67,7 @@ namespace Camera.Canon
                                     // command, but the tool view is still reset below either way.
                                     if (_camera.LiveViewCommand.CanExecute(param))
                                     {
-                                       _camera.LiveViewCommand.Execute((bool)param);
+                                       _camera.LiveViewCommand.Execute(param);
                                        IsLiveViewActive = (bool)param;
                                     }
                                     if (View != null)

@@ -668,7 +668,7 @@ namespace Camera.Canon
                             // Example: one 1000-wide tile, _delta.X 20 and crop width 500 give
                             // right 979 and left 480. Rects are inclusive, so width is right -
                             // left + 1.
-                            right = (_lvWidth + _lvHeight == 2 ? LV_SIZE.width : 3 * LV_SIZE.width) - 1 - (int)_delta.X;
+                            right = (_lvWidth + _lvHeight == 2 ? LV_SIZE.width : PREVIEW_LV_WIDTH * LV_SIZE.width) - 1 - (int)_delta.X;
                             left = right - (CropRect.Width - 1);
                             _cropXOffset += left;
                         }
@@ -680,7 +680,7 @@ namespace Camera.Canon
 
                         if (RotateImage180)
                         {
-                            bottom = (_lvWidth + _lvHeight == 2 ? LV_SIZE.height : 3 * LV_SIZE.height) - 1 - (int)_delta.Y;
+                            bottom = (_lvWidth + _lvHeight == 2 ? LV_SIZE.height : PREVIEW_LV_HEIGHT * LV_SIZE.height) - 1 - (int)_delta.Y;
                             top = bottom - (CropRect.Height - 1);
                             _cropYOffset += top;
                         }
@@ -933,8 +933,8 @@ namespace Camera.Canon
                     // Mirrors the crop inside a span of three tiles by measuring the start back
                     // from the crop's right/bottom edge. Example: tile width 1000 and right 2199
                     // give X = 3000-2199-1 = 800.
-                    startPoint.X = (int)(3 * _liveViewZoomRectPos.Value.Width - right - 1);
-                    startPoint.Y = (int)(3 * _liveViewZoomRectPos.Value.Height - bottom - 1);
+                    startPoint.X = (int)(PREVIEW_LV_WIDTH * _liveViewZoomRectPos.Value.Width - right - 1);
+                    startPoint.Y = (int)(PREVIEW_LV_HEIGHT * _liveViewZoomRectPos.Value.Height - bottom - 1);
                 }
             }
 
@@ -942,8 +942,8 @@ namespace Camera.Canon
             {
                 // Moves from mosaic space to sensor space by the origin of a 3x3 grid centred on
                 // the sensor, the same origin PrepareLVShot uses for the preview grid.
-                startPoint.X += (int)(_liveViewVirtualSize.Value.Width / 2 - 3 * _liveViewZoomRectPos.Value.Width / 2);
-                startPoint.Y += (int)(_liveViewVirtualSize.Value.Height / 2 - 3 * _liveViewZoomRectPos.Value.Height / 2);
+                startPoint.X += (int)(_liveViewVirtualSize.Value.Width / 2 - PREVIEW_LV_WIDTH * _liveViewZoomRectPos.Value.Width / 2);
+                startPoint.Y += (int)(_liveViewVirtualSize.Value.Height / 2 - PREVIEW_LV_HEIGHT * _liveViewZoomRectPos.Value.Height / 2);
             }
             else
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using EDSDKLib;
 
 namespace Camera.Canon
 {
@@ -384,7 +385,7 @@ namespace Camera.Canon
             type[0] = (val[2] >> 4);
             comp[0] = ((val[2] << 4) & 0xFF) >> 4;
             size[1] = val[1];
-            type[1] = (val[0] >> 4);;
+            type[1] = (val[0] >> 4);
             comp[1] = ((val[0] << 4) & 0xFF) >> 4;
             string result = "";
             // The first image, from the high bytes, is written first, and "+" separates it from
@@ -421,22 +422,18 @@ namespace Camera.Canon
                         result += "/Fine";
                         break;
                     case 4:
-                        result = result ?? "";
                         break;
                     case 5:
                         result += "/SuperFine";
                         break;
                     case -1:
-                        result = result ?? "";
                         break;
                 }
                 switch (type[i])
                 {
                     case 0:
-                        result = result ?? "";
                         break;
                     case 1:
-                        result = result ?? "";
                         break;
                     case 2:
                         result += " RAW";
@@ -494,16 +491,16 @@ namespace Camera.Canon
         {
             switch (prop)
             {
-                case 0x406: return "Exposure";//"kEdsPropID_Tv";		
-                case 0x405: return "Aperture";//kEdsPropID_Av
-                case 0x106: return "WhiteBalance";//kEdsPropID_WhiteBalance
-                case 0x402: return "ISOSpeed";//kEdsPropID_ISOSpeed
-                case 0x100: return "ImageQuality";//kEdsPropID_ImageQuality
-                case 0x400: return "Mode";//kEdsPropID_AEModeSelect
-                case 0x507: return "LiveViewZoom";//kEdsPropID_Evf_Zoom
-                case 0x504: return "DoFPreview";//kEdsPropID_Evf_DepthOfFieldPreview
-                case 0x107: return "ColorTemperature";//kEdsPropID_ColorTemperature
-                case 0x508: return "EvFZoomPosition";
+                case EDSDK.PropID_Tv: return "Exposure";
+                case EDSDK.PropID_Av: return "Aperture";
+                case EDSDK.PropID_WhiteBalance: return "WhiteBalance";
+                case EDSDK.PropID_ISOSpeed: return "ISOSpeed";
+                case EDSDK.PropID_ImageQuality: return "ImageQuality";
+                case EDSDK.PropID_AEModeSelect: return "Mode";
+                case EDSDK.PropID_Evf_Zoom: return "LiveViewZoom";
+                case EDSDK.PropID_Evf_DepthOfFieldPreview: return "DoFPreview";
+                case EDSDK.PropID_ColorTemperature: return "ColorTemperature";
+                case EDSDK.PropID_Evf_ZoomPosition: return "EvFZoomPosition";
                 default: 
                         return null;
             }
@@ -517,31 +514,31 @@ namespace Camera.Canon
             string val = "Unknown";
             switch (in_prop)
             {
-                case 0x406://"kEdsPropID_Tv":
+                case EDSDK.PropID_Tv:
                     if (Tv.ContainsKey(value))
                         val = Tv[value];
                     break;
-                case 0x405://kEdsPropID_Av:
+                case EDSDK.PropID_Av:
                     if (Av.ContainsKey(value))
                         val = Av[value];
                     break;
-                case 0x106://kEdsPropID_WhiteBalance:
+                case EDSDK.PropID_WhiteBalance:
                     if (WB.ContainsKey(value))
                         val = WB[value];
                     break;
-                case 0x402: //kEdsPropID_ISOSpeed:
+                case EDSDK.PropID_ISOSpeed:
                     if (ISO.ContainsKey(value))
                         val = ISO[value];
                     break;
-                case 0x100://kEdsPropID_ImageQuality:
+                case EDSDK.PropID_ImageQuality:
                     if (ImageQuality.ContainsKey(value))
                         val = ImageQuality[value];
                     break;
-                case 0x400://kEdsPropID_AEModeSelect:
+                case EDSDK.PropID_AEModeSelect:
                     if (Mode.ContainsKey(value))
                         val = Mode[value];
                     break;
-                case 0x107://kEdsPropID_ColorTemperature
+                case EDSDK.PropID_ColorTemperature:
                     val = value.ToString();
                     break;
                 default:
