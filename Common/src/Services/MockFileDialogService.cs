@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Waf.Applications.Services;
 
 namespace Common.Services
@@ -24,7 +23,7 @@ namespace Common.Services
         {
             // Always reports the first file type. An empty list throws
             // ArgumentOutOfRangeException, and a null list throws too.
-            return new FileDialogResult(FileName, new List<FileType>(fileTypes.Cast<FileType>())[0]);
+            return new FileDialogResult(FileName, new List<FileType>(fileTypes)[0]);
         }
     }
 }

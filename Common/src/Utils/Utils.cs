@@ -90,7 +90,7 @@ namespace Common.Utils
                 using (MemoryStream mstream = new MemoryStream(File.ReadAllBytes(strFilePath)))
                 {
                     bi.BeginInit();
-                    bi.StreamSource = (mstream);
+                    bi.StreamSource = mstream;
                     // OnLoad decodes during EndInit. Without it, the image would read from the
                     // MemoryStream after the using block has disposed it.
                     bi.CacheOption = BitmapCacheOption.OnLoad;

@@ -381,14 +381,14 @@ namespace UIElements.Tools
             _cropRectangles = new Rect[RECTANGLES_COUNT];
             _cropViewModel = dataContext as CropViewModel;
 
-            // G cycles the grid colour through the values up to 2, then wraps to Transparent.
+            // G cycles the grid colour through the values up to White, then wraps to Transparent.
             // CurGridColor is static on GridDrawer, so every adorner shares the choice.
             this.PreviewKeyDown += (s, e) =>
             {
                 if (e.Key == Key.G)
                 {
-                    GridDrawer.CurGridColor = (GridDrawer.GridColor)((int)GridDrawer.CurGridColor + 1);
-                    if ((int)GridDrawer.CurGridColor > 2)
+                    GridDrawer.CurGridColor = GridDrawer.CurGridColor + 1;
+                    if (GridDrawer.CurGridColor > GridDrawer.GridColor.White)
                     {
                         GridDrawer.CurGridColor = GridDrawer.GridColor.Transparent;
                     }
@@ -552,13 +552,13 @@ new MouseEventHandler(this.AdornerMouseMove);
             }
 
             // A new int array is zero-filled, so both branches visit only index 0.
-            var f1 = new int[RECTANGLES_COUNT];
+            var rectangleIndices = new int[RECTANGLES_COUNT];
             if (in_bShow)
             {
-                f1 = new int[1] { 0 };
+                rectangleIndices = new int[1] { 0 };
             }
 
-            foreach (var i in f1)
+            foreach (var i in rectangleIndices)
             {
                 bottomLeft[i].Visibility = v;
                 bottomRight[i].Visibility = v;
@@ -871,7 +871,7 @@ new MouseEventHandler(this.AdornerMouseMove);
 
         protected override Visual GetVisualChild(int index)
         {
-            return (Visual)visualChildren[index];
+            return visualChildren[index];
         }
 
         private void DrawRect(Rect rect, DrawingContext drawingContext)

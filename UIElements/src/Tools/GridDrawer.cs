@@ -149,8 +149,8 @@ namespace UIElements.Tools
             drawingContext.DrawLine(curCrossPen, new Point(-5 * w, h / 2), new Point(w / 2 - SmallCellStep * 2, h / 2));
             drawingContext.DrawLine(curCrossPen, new Point(w / 2 + SmallCellStep * 2, h / 2), new Point(5 * w, h / 2));
 
-            drawingContext.DrawLine(curCrossPen, new Point(w / 2, h / 2 - 40), new Point(w / 2, h / 2 + 40));
-            drawingContext.DrawLine(curCrossPen, new Point(w / 2 - 40, h / 2), new Point(w / 2 + 40, h / 2));
+            drawingContext.DrawLine(curCrossPen, new Point(w / 2, h / 2 - SmallCellStep), new Point(w / 2, h / 2 + SmallCellStep));
+            drawingContext.DrawLine(curCrossPen, new Point(w / 2 - SmallCellStep, h / 2), new Point(w / 2 + SmallCellStep, h / 2));
             drawingContext.Pop();
             drawingContext.Pop();
         }
