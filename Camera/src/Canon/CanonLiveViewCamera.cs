@@ -204,7 +204,7 @@ namespace Camera.Canon
         /// The first byte read goes to the high position, so on a little-endian host this returns
         /// the big-endian value that JPEG headers store.
         /// </summary>
-        static Int16 ReadLittleEndianInt16(Stream fs)
+        static Int16 ReadBigEndianInt16(Stream fs)
         {
             byte[] bytes = new byte[2];
             for (int i = 0; i < 2; i++)
@@ -228,13 +228,13 @@ namespace Camera.Canon
             while (fs.ReadByte() == 0xFF)
             {
                 int marker = fs.ReadByte();
-                Int16 chunkLength = ReadLittleEndianInt16(fs);
+                Int16 chunkLength = ReadBigEndianInt16(fs);
                 if (marker == 192)
                 {
                     // SOF0 layout: one precision byte, then height, then width.
                     fs.ReadByte();
-                    int height = ReadLittleEndianInt16(fs);
-                    int width = ReadLittleEndianInt16(fs);
+                    int height = ReadBigEndianInt16(fs);
+                    int width = ReadBigEndianInt16(fs);
                     return new Size(width, height);
                 }
 
